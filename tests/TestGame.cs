@@ -54,6 +54,9 @@ public sealed class TestGame : IDisposable
     {
         EngineLoop.Reset();
         Console.SetOut(console);
-        Directory.Delete(DataPath, true);
+        if (Directory.Exists(DataPath))
+        {
+            Directory.Delete(DataPath, true);
+        }
     }
 }

@@ -680,7 +680,8 @@ namespace UnityEngine
         {
             if (!loaded.TryGetValue(path, out var asset))
             {
-                var builder = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes())
+                // The game's scripts build into this same assembly, as the engine builds them.
+                var builder = typeof(Resources).Assembly.GetTypes()
                     .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                     .FirstOrDefault(m => m.GetCustomAttributes<ResourcePrefabAttribute>().Any(p => p.Path == path));
                 if (builder != null)
