@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using com.torvinex.pangolin.config;
 using com.torvinex.unityui;
 using PangolinServer;
 using UnityEngine;
@@ -24,6 +25,7 @@ public sealed class TestGame : IDisposable
         GameServer.ResetAll();
         Environment.SetEnvironmentVariable("PANGOLIN_DATA", DataPath);
         Environment.SetEnvironmentVariable("PANGOLIN_START_MODE", null);
+        LangConfigHandler.Instance.Load("{}", 0);
         Console.SetOut(Output);
     }
 
