@@ -609,7 +609,7 @@ public class NetworkManager
 
     public IEnumerator RecoverAccount(string recoveryCode)
     {
-        // Re-entry guard. The failure path through yield break leaves the flag set.
+        // Re-entry guard.
         if (this.AccountRecoveryInProgress)
         {
             yield break;
@@ -630,6 +630,7 @@ public class NetworkManager
                 Lang.Tran("help-recoverynoconnect",
                     "Cannot connect to server."), true);
             this.OnRecoverLogin(null);
+            this.AccountRecoveryInProgress = false;
             yield break;
         }
         else

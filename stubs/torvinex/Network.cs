@@ -65,7 +65,9 @@ namespace com.torvinex.network
             {
                 return false;
             }
-            services.Authentication.Clide = server.Login(Authenticator.CintaProvider.Cinta);
+            // A recovered credential, until the game installs it, logs in to the recovered account.
+            var pending = CintaProvider.PendingRestoreCinta;
+            services.Authentication.Clide = server.Login(string.IsNullOrEmpty(pending) ? Authenticator.CintaProvider.Cinta : pending);
             services.Config.NetConfig.host = host;
             return true;
         }
