@@ -24,6 +24,7 @@ public sealed class TestGame : IDisposable
         EngineLoop.Reset();
         GameServer.ResetAll();
         Environment.SetEnvironmentVariable("PANGOLIN_DATA", DataPath);
+        Environment.SetEnvironmentVariable("PANGOLIN_SERVER_DATA", Path.Combine(DataPath, "server"));
         Environment.SetEnvironmentVariable("PANGOLIN_START_MODE", null);
         LangConfigHandler.Instance.Load("{}", 0);
         Console.SetOut(Output);

@@ -1,9 +1,13 @@
 // Stand-in for the game's server, in process: one per host, reached through the rpc stand-in.
 // It keeps accounts by credential, recovery codes, league rooms, events and config documents, and
-// answers each command from that state. Tests and runs set the state through its public members.
+// answers each command from that state, which it keeps in a file per host under the
+// PANGOLIN_SERVER_DATA folder. Tests and runs set the state through its public members.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace PangolinServer
 {
@@ -28,7 +32,14 @@ namespace PangolinServer
     public class GameServer
     {
         private static readonly Dictionary<string, GameServer> hosts = new Dictionary<string, GameServer>();
+        private static readonly JsonSerializerOptions Json = new JsonSerializerOptions
+        {
+            IncludeFields = true,
+            PreferredObjectCreationHandling = JsonObjectCreationHandling.Populate
+        };
+        private string file;
 
+        [JsonIgnore]
         public bool IsUp = true;
         public readonly Dictionary<string, Account> Accounts = new Dictionary<string, Account>();
         public readonly Dictionary<string, string> RecoveryCodes = new Dictionary<string, string>();
@@ -40,9 +51,18 @@ namespace PangolinServer
         {
             if (!hosts.TryGetValue(host, out var server))
             {
-                hosts[host] = server = new GameServer();
+                var folder = Environment.GetEnvironmentVariable("PANGOLIN_SERVER_DATA") ?? Path.Combine(Path.GetTempPath(), "pangolin-server");
+                var file = Path.Combine(folder, host + ".json");
+                hosts[host] = server = File.Exists(file) ? JsonSerializer.Deserialize<GameServer>(File.ReadAllText(file), Json) : new GameServer();
+                server.file = file;
             }
             return server;
+        }
+
+        private void Save()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, JsonSerializer.Serialize(this, Json));
         }
 
         public static void ResetAll() => hosts.Clear();
@@ -55,6 +75,7 @@ namespace PangolinServer
             if (!Accounts.TryGetValue(cinta, out var account))
             {
                 Accounts[cinta] = account = new Account { Clide = "clide-" + Guid.NewGuid().ToString("N").Substring(0, 8) };
+                Save();
             }
             return account.Clide;
         }
@@ -63,7 +84,13 @@ namespace PangolinServer
 
         public object Handle(string clide, string method, object[] args, byte[] profile)
         {
-            var account = AccountByClide(clide);
+            var answer = Answer(AccountByClide(clide), method, args, profile);
+            Save();
+            return answer;
+        }
+
+        private object Answer(Account account, string method, object[] args, byte[] profile)
+        {
             if (profile != null)
             {
                 account.Profile = profile;
