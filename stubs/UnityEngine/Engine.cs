@@ -235,7 +235,34 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
+        private bool isEnabled = true;
+
+        /// <summary>
+        /// Enabling or disabling an active behaviour sends OnEnable or OnDisable.
+        /// </summary>
+        public bool enabled
+        {
+            get => isEnabled;
+            set
+            {
+                if (isEnabled == value)
+                {
+                    return;
+                }
+                isEnabled = value;
+                if (gameObject != null && !gameObject.isAsset && gameObject.activeInHierarchy)
+                {
+                    if (value)
+                    {
+                        Messages.Wake(this);
+                    }
+                    else
+                    {
+                        Messages.Sleep(this);
+                    }
+                }
+            }
+        }
 
         public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
