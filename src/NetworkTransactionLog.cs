@@ -203,7 +203,7 @@ public class NetworkTransactionLog
             lastFile = id;
         }
 
-        if (this.PersistentId < lastFile)
+        if (this.PersistentId <= lastFile)
         {
             // Moves the counter past every id on disk, so new files never reuse an old id. For
             // example, files 5 and 9 make the next id at least 10.

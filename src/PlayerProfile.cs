@@ -111,6 +111,8 @@ public class PlayerProfile : IDisposable
             ServerClide = this.ServerClide,
             LeagueTier = this.LeagueTier,
             LeagueBossKilled = this.LeagueBossKilled,
+            // Stamped here, not on save, so a profile received from the server keeps its own day.
+            LastSaveSecs = DateUtils.DateTimeToUnixSecs(DateTime.UtcNow),
             Vehicles = this.AvailableVehicles.Select(v => new VehicleTO { Template = v }).ToArray(),
             SeenTutorialPhases = this.SeenTutorialPhases.ToArray()
         };

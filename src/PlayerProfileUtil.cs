@@ -85,7 +85,6 @@ public class PlayerProfileUtil
 
     public static void SaveProfile(UserProfileTO to)
     {
-        to.LastSaveSecs = DateUtils.DateTimeToUnixSecs(DateTime.UtcNow);
         Directory.CreateDirectory(Application.persistentDataPath);
         File.WriteAllBytes(ProfilePath, raksha.ProtoOutput.ToBytes(to));
     }

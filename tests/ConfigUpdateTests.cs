@@ -25,6 +25,8 @@ public class ConfigUpdateTests
         game.Run(0.1f);
         Assert.Equal(2, GameConfigHandler.Instance.version);
         Assert.True(app.Profile.Skins.IsSkinUnlocked(GameConfigHandler.Instance.Data.GetSkinConfigById("skin-flame")));
+        // The owned car's default skin stays unlocked.
+        Assert.True(app.Profile.Skins.IsSkinUnlocked(GameConfigHandler.Instance.Data.GetSkinConfigById("skin-rookie")));
         Assert.Equal("Fine", Lang.Tran("button-ok", "OK"));
     }
 }

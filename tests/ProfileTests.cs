@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using CommonTypes;
 using com.torvinex.pangolin;
 using com.torvinex.pangolin.config;
@@ -31,16 +30,14 @@ public class ProfileTests
     }
 
     [Fact]
-    public void DayStatsSavedOnAnEarlierDayAreNotLoaded()
+    public void DayStatsOfAProfileSavedOnAnEarlierDayAreNotLoaded()
     {
         using var game = new TestGame();
         var app = game.Boot();
         app.Profile.Stats.Add(StatType.HighScore, 7);
         var to = app.Profile.ToTO();
         to.LastSaveSecs = Now - 2 * 86400;
-        File.WriteAllBytes(PlayerProfileUtil.ProfilePath, raksha.ProtoOutput.ToBytes(to));
-
-        app.Restart();
+        app.ProfileUtil.LoadFromNetwork(to);
         Assert.Equal(7, app.Profile.Stats.Get(StatType.HighScore));
         Assert.Equal(0, app.Profile.Stats.Get(StatType.HighScore, StatScopeType.Day));
     }

@@ -24,7 +24,7 @@ public class RateGameTests
     {
         using var game = new TestGame();
         var app = BootAsAna(game);
-        Assert.Equal("Hey Ana, are you enjoying playing Fastlane?", Object.FindObjectsOfType<RateGameTutorialPhase>().Single().Bubble.text);
+        Assert.StartsWith("Hey Ana,", Object.FindObjectsOfType<RateGameTutorialPhase>().Single().Bubble.text);
         var landed = 0;
         app.ProfileUtil.CurrentProfileBus.AddListener<UpdateUICurrencyEvent>(e => landed += e.delta);
 

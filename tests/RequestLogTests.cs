@@ -31,7 +31,7 @@ public class RequestLogTests
     }
 
     [Fact]
-    public void InvalidFilesAreDroppedUnknownOnesKeptAndSupersededOnesDeleted()
+    public void InvalidFilesAreDroppedUnknownOnesKeptSupersededOnesDeletedAndIdsNeverReused()
     {
         using var game = new TestGame();
         var app = game.Boot();
@@ -51,5 +51,11 @@ public class RequestLogTests
         Assert.Equal(new[] { "7" }, Files);
         NetworkTransactionLog.WipeTransactionLog();
         Assert.Empty(Directory.GetFiles(LogFolder));
+
+        // With the id file lost, a new request still goes past the stored file 0.
+        File.WriteAllBytes(Path.Combine(LogFolder, "0"), raksha.ProtoOutput.ToBytes(new BaseCommsPersistence()));
+        app.Restart();
+        app.Network.EnqueueRequest(Room(1));
+        Assert.Equal(new[] { "0", "1" }, Files);
     }
 }

@@ -65,7 +65,7 @@ namespace com.torvinex.pangolin
 			// Round-trips through a scratch transfer object so the unlocked set is rebuilt against
 			// the new config: auto-unlock skins are dropped on save and re-added from the current
 			// config on load.
-			UserProfileTO userProfile = new UserProfileTO();
+			UserProfileTO userProfile = new UserProfileTO { Vehicles = profile.AvailableVehicles.Select(v => new VehicleTO { Template = v }).ToArray() };
 
 			this.PopulateToTO(userProfile);
 			this.PopulateFromTO(userProfile);
