@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using com.torvinex.cms;
+using com.torvinex.pangolin.commands;
 using com.torvinex.pangolin.config;
 using com.torvinex.settings;
 using UnityEngine;
@@ -89,6 +90,16 @@ public class App : MonoBehaviour
             this.PendingConfigLoaders.Dequeue().Apply();
         }
         this.Profile.CheckCounters("Update");
+
+        // An overdue profile is sent once the first sync is done, and not again while one waits
+        // to be sent or for its answer.
+        var network = this.Network;
+        if (network.HaveDoneInitialSync
+            && DateTime.UtcNow - network.LastProfileSendTime > TimeSpan.FromSeconds(GameConfigHandler.Instance.GlobalConfig.ProfileSendIntervalSecs)
+            && !network.NetworkRequests.Concat(network.AwaitingResponses).OfType<SendProfileRpcCommand>().Any())
+        {
+            this.ProfileUtil.SaveAndSend(new SendProfileRpcCommand());
+        }
     }
 
     public void Restart()

@@ -73,6 +73,28 @@ public class SessionTests
     }
 
     [Fact]
+    public void ANewHighScoreReachesTheServerAndOnlyOneSendWaits()
+    {
+        using var game = new TestGame();
+        var app = game.Boot();
+        game.Run(0.3f);
+        app.Profile.Stats.Set(StatType.HighScore, 4200);
+        game.Run(0.2f);
+        var saved = raksha.ProtoInput.FromBytes<UserProfileTO>(game.Account.Profile);
+        Assert.Equal(4200, saved.Stats.Single(s => s.Stat == StatType.HighScore).Amount);
+
+        var sent = app.Network.LastProfileSendTime;
+        game.Run(5f);
+        Assert.Equal(sent, app.Network.LastProfileSendTime);
+
+        // While the server is down, one send waits and no second joins it.
+        game.Server.IsUp = false;
+        app.Profile.Stats.Set(StatType.HighScore, 5000);
+        game.Run(1f);
+        Assert.Single(LogFiles);
+    }
+
+    [Fact]
     public void DevLoginStartsANewPlayerAndTakesTheServerProfileWhenThereIsOne()
     {
         using var game = new TestGame();

@@ -102,6 +102,8 @@ namespace PangolinServer
                 case "CompleteRestoreAudit":
                     account.ApplyProfile = false;
                     return null;
+                case "SendProfile":
+                    return null;
                 case "UpdateLeagueRoom":
                     account.LeagueRoom = (string)args[0];
                     return LeagueRooms.TryGetValue(account.LeagueRoom, out var room) ? room : null;

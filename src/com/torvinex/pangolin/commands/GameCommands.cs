@@ -219,4 +219,22 @@ namespace com.torvinex.pangolin.commands
 			return this.Data.rewards.Length > 0;
 		}
 	}
+
+	[ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
+	public class SendProfilePersistence : BaseCommsPersistence
+	{
+	}
+
+	/// <summary>
+	/// Carries only the attached profile, for when it is overdue.
+	/// </summary>
+	public class SendProfileRpcCommand : PersistedRpcCommand<SendProfilePersistence>
+	{
+		public override string Method { get { return "SendProfile"; } }
+
+		public override bool IsValid()
+		{
+			return true;
+		}
+	}
 }

@@ -79,6 +79,7 @@ namespace com.torvinex.pangolin.commands
 	[ProtoInclude(100, typeof(UpdateLeagueRoomPersistence))]
 	[ProtoInclude(101, typeof(StartEventMissionPersistence))]
 	[ProtoInclude(102, typeof(ConsumeRewardsPersistence))]
+	[ProtoInclude(103, typeof(SendProfilePersistence))]
 	public class BaseCommsPersistence
 	{
 		public long id;

@@ -123,6 +123,7 @@ namespace com.torvinex.pangolin.config
 		public Tag TimedBoostBuffTag;
 		public string OnboardingFlow_id;
 		public OnboardingFlowTemplate OnboardingFlow;
+		public int ProfileSendIntervalSecs;
 	}
 
 	public class NewPlayerTemplate
