@@ -46,13 +46,21 @@ public class ProfileTests
     public void EventTimesDriveTheFlagsAndEachStartOpensAFreshEventScope()
     {
         using var game = new TestGame();
-        var profile = game.Boot().Profile;
+        var app = game.Boot();
+        var profile = app.Profile;
         var first = new EventEntryTO { ShowSecs = Now - 10, StartSecs = Now - 5, EndSecs = Now + 1000, HideSecs = Now + 2000 };
         profile.Events.Entries.Add(first);
         profile.CheckCounters("test");
         Assert.Equal(1, profile.Stats.Get(StatType.EventsActive));
         profile.Stats.Add(StatType.HighScore, 10);
         Assert.Equal(10, profile.Stats.Get(StatType.HighScore, StatScopeType.Event));
+
+        app.Restart();
+        game.Run(0.05f);
+        profile = app.Profile;
+        first = profile.Events.Entries[0];
+        profile.ApplyResource(ResourceType.SoftCurrency1, -10);
+        Assert.Equal(10, profile.Stats.Get(StatType.SoftCurrency1Spent, StatScopeType.Event));
 
         profile.Events.Entries.Add(new EventEntryTO { StartSecs = Now - 1, EndSecs = Now + 1000, HideSecs = Now + 2000 });
         profile.CheckCounters("test");

@@ -187,6 +187,8 @@ namespace com.torvinex.pangolin
 		public void PopulateFromTO(UserProfileTO userProfile)
 		{
 			Entries = userProfile.Events.ToList();
+			// The Event scope is not saved, so a running event's start fires again on the next update.
+			Entries.Where(e => e.Phase == 2).ToList().ForEach(e => e.Phase = 1);
 		}
 
 		public void PopulateToTO(UserProfileTO userProfile)
