@@ -202,7 +202,7 @@ public class ResourceSymbol : MonoBehaviour, IPoolableGameObject, UISymbolic, UI
     {
         if(type == AutoTrackResource)
         {
-            Set(AutoTrackResource, total);
+            Set(AutoTrackResource, total, delta);
         }
     }
 
@@ -313,9 +313,9 @@ public class ResourceSymbol : MonoBehaviour, IPoolableGameObject, UISymbolic, UI
                 if (bonusAddedVfxPrefab)
                 {
                     var vfx = Instantiate(bonusAddedVfxPrefab, transform) as TextExplosion;
-                    vfx.transform.position = (bonusAddedVfxSpawnLocation ?? transform).transform.position;
+                    vfx.transform.position = (bonusAddedVfxSpawnLocation ? bonusAddedVfxSpawnLocation : transform).transform.position;
                     vfx.transform.localScale = new Vector3(1, 1, 1);
-                    vfx.Setup(delta);
+                    vfx.Setup(bonusDelta);
                 }
 
                 if (bonusFinished)

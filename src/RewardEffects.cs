@@ -63,7 +63,7 @@ public class RewardEffects : MonoBehaviour
 	{
 		// A set override button replaces the default one, and then the override transitions are
 		// always used, even if they are null.
-		get { return confirmButtonOverride ?? confirmButton; }
+		get { return confirmButtonOverride ? confirmButtonOverride : confirmButton; }
 	}
 
 	private UIAnimSequence ButtonTransitionIn
