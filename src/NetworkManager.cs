@@ -200,7 +200,7 @@ public class NetworkManager
     {
         // MinValue makes the profile look overdue, so the next check sends it at once. Nothing is
         // persisted here, so a restart brings back the saved time.
-        this.lastProfileSendTime = DateTime.MinValue;;
+        this.lastProfileSendTime = DateTime.MinValue;
     }
 
     /// <summary>
@@ -245,8 +245,8 @@ public class NetworkManager
                 return true;
             }
 
-            NetworkRequestSupercedability cbs = req.IsSupercededBy(cmd);
-            switch (cbs)
+            NetworkRequestSupercedability supercedability = req.IsSupercededBy(cmd);
+            switch (supercedability)
             {
                 case NetworkRequestSupercedability.CannotGoFurtherBack:
                     return true;
@@ -379,12 +379,12 @@ public class NetworkManager
             {
                 // We want to do this to support the case of two users with the same profile in playing on two devices.
                 // Infact it should also correctly handle the case of two users on the same device.
-                var ourkHost = AppConfig.Selected().Login.host;
+                var ourHost = AppConfig.Selected().Login.host;
                 var networkHost = this.ConnectionProvider.Services.Config.NetConfig.host;
-                if (networkHost == ourkHost)
+                if (networkHost == ourHost)
                 {
                     // We've logged into the same endpoint we started with, but we've got a different clide now.
-                    // We're assuming this means there'send been a recover to a new device, and that we should
+                    // We're assuming this means there's been a recover to a new device, and that we should
                     // show a dialog saying this device is no longer the owner, and if it's not expected,
                     // the user should start a conversation.
 
@@ -409,17 +409,16 @@ public class NetworkManager
                 else
                 {
                     Logger.InfoCh("Login",
-                        "We got a new network clide. Assuming we were redirected from ", ourkHost, " to ", networkHost);
+                        "We got a new network clide. Assuming we were redirected from ", ourHost, " to ", networkHost);
                 }
             }
         }
 
-        var profile2 = profile;
-        if (profile2.LeagueBossKilled)
+        if (profile.LeagueBossKilled)
         {
             // A killed league boss asks for the next tier. Each profile receipt repeats the
             // request while the flag stays set.
-            var nextTier = profile2.LeagueTier + 1;
+            var nextTier = profile.LeagueTier + 1;
             this.RequestLeaguePromotion(nextTier);
         }
     }
