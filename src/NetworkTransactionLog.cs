@@ -167,26 +167,26 @@ public class NetworkTransactionLog
         foreach (var id in sortedIds)
         {
             var transactionFile = GetTransactionFilename(id.ToString());
-            Type obCommandType = null;
+            Type commandType = null;
             try
             {
                 var bytes = File.ReadAllBytes(transactionFile);
                 var cmd = raksha.ProtoInput.FromBytes<BaseCommsPersistence>(bytes);
                 // A persisted type with no request type is skipped, and its file stays on disk.
-                if (commandTypeByPersistedType.TryGetValue(cmd.GetType(), out obCommandType))
+                if (commandTypeByPersistedType.TryGetValue(cmd.GetType(), out commandType))
                 {
                     // We have one where we can take the result wrap the source up in the target type
-                    var reloadedCommand = (IPersistedNetworkRequest)Activator.CreateInstance(obCommandType);
+                    var reloadedCommand = (IPersistedNetworkRequest)Activator.CreateInstance(commandType);
                     reloadedCommand.Load(cmd);
                     if (reloadedCommand.IsValid())
                     {
                         this.persistentIdsByRequest[reloadedCommand] = id;
                         loadList.Add(reloadedCommand);
-                        Logger.InfoCh("comms", "Reloaded log item ", id, "from file", transactionFile, obCommandType, "gc=", reloadedCommand.GameConfigVersion, "lc=", reloadedCommand.LangConfigVersion, "av=", cmd.analyticsData?.app.version);
+                        Logger.InfoCh("comms", "Reloaded log item ", id, "from file", transactionFile, commandType, "gc=", reloadedCommand.GameConfigVersion, "lc=", reloadedCommand.LangConfigVersion, "av=", cmd.analyticsData?.app.version);
                     }
                     else
                     {
-                        Logger.WarnCh("comms", "Dropping reloaded log item ", id, "from file", transactionFile, obCommandType, "gc=", reloadedCommand.GameConfigVersion, "lc=", reloadedCommand.LangConfigVersion, "av=", cmd.analyticsData?.app.version);
+                        Logger.WarnCh("comms", "Dropping reloaded log item ", id, "from file", transactionFile, commandType, "gc=", reloadedCommand.GameConfigVersion, "lc=", reloadedCommand.LangConfigVersion, "av=", cmd.analyticsData?.app.version);
                         // Requests that fail IsValid lose their file but still count toward
                         // lastFile below.
                         this.DiscardItem(id);
@@ -195,7 +195,7 @@ public class NetworkTransactionLog
             }
             catch (Exception err)
             {
-                Logger.ErrorCh("comms", 24, "Failed to restore transaction log item", id, obCommandType, "from file", transactionFile, err.Message, err.StackTrace);
+                Logger.ErrorCh("comms", 24, "Failed to restore transaction log item", id, commandType, "from file", transactionFile, err.Message, err.StackTrace);
                 this.DiscardItem(id);
                 continue;
             }
@@ -234,8 +234,7 @@ public class NetworkTransactionLog
 
     private static string GetTransactionDirectory()
     {
-        string transactionDir = IOPath.Combine(Application.persistentDataPath, "network-transactions");
-        return transactionDir;
+        return IOPath.Combine(Application.persistentDataPath, "network-transactions");
     }
 
     public static void WipeTransactionLog()
