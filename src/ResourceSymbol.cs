@@ -276,17 +276,16 @@ public class ResourceSymbol : MonoBehaviour, IPoolableGameObject, UISymbolic, UI
 		// zero TallyDuration are all set instantly.
 		if(lastAmount != 0 && amount > lastAmount && TallyDuration > 0)
         {
-            var start = cap;
             // The first tally stops short of the bonus: going from 100 to 130 with a bonus of 10
             // counts 100 → 120 here, and the bonus phase then counts 120 → 130.
-            var tween = AmountLabel.DoCountScore(lastAmount, amount - bonusDelta, TallyDuration, format,
-                    true, resourceProgress, start).SetDelay(TallyDelay);
+            AmountLabel.DoCountScore(lastAmount, amount - bonusDelta, TallyDuration, format,
+                    true, resourceProgress, cap).SetDelay(TallyDelay);
             // Stored right away, before any wait, so the next queued update tallies from the new
             // total.
             lastAmount = amount;
             if (addedVfxPrefab)
             {
-                TextExplosion addedVfx = Instantiate(addedVfxPrefab, transform) as TextExplosion;
+                TextExplosion addedVfx = Instantiate(addedVfxPrefab, transform);
                 addedVfx.Setup(delta);
             }
             yield return new WaitForSeconds(TallyDuration);
@@ -301,9 +300,8 @@ public class ResourceSymbol : MonoBehaviour, IPoolableGameObject, UISymbolic, UI
             {
                 yield return new WaitForSeconds(BonusDelay);
 
-                start = cap;
                 AmountLabel.DoCountScore(amount - bonusDelta, amount, TallyDuration, format,
-                    true, resourceProgress, start);
+                    true, resourceProgress, cap);
 
                 if (bonusActivated)
                 {
@@ -312,9 +310,9 @@ public class ResourceSymbol : MonoBehaviour, IPoolableGameObject, UISymbolic, UI
 
                 if (bonusAddedVfxPrefab)
                 {
-                    var vfx = Instantiate(bonusAddedVfxPrefab, transform) as TextExplosion;
-                    vfx.transform.position = (bonusAddedVfxSpawnLocation ? bonusAddedVfxSpawnLocation : transform).transform.position;
-                    vfx.transform.localScale = new Vector3(1, 1, 1);
+                    var vfx = Instantiate(bonusAddedVfxPrefab, transform);
+                    vfx.transform.position = (bonusAddedVfxSpawnLocation ? bonusAddedVfxSpawnLocation : transform).position;
+                    vfx.transform.localScale = Vector3.one;
                     vfx.Setup(bonusDelta);
                 }
 
@@ -332,7 +330,7 @@ public class ResourceSymbol : MonoBehaviour, IPoolableGameObject, UISymbolic, UI
             if (resourceProgress)
             {
                 // When there is no cap, the fill drops to zero instead of dividing by -1.
-                resourceProgress.fillAmount = cap != -1 ? (float)amount / (float)cap : 0f;
+                resourceProgress.fillAmount = cap != -1 ? (float)amount / cap : 0f;
             }
 			lastAmount = amount;
 		}
