@@ -282,7 +282,7 @@ public class RewardEffects : MonoBehaviour
         // Main springboard
         yield return new WaitForSeconds(parameters.Delay);
 
-        var activeVFX = Instantiate(rewardSetting.VFXTrailPrefab, transform, false) as GameObject;
+        var activeVFX = Instantiate(rewardSetting.VFXTrailPrefab, transform, false);
         
         var activeAutoKill = activeVFX.AddComponent<AutoKillParticles>();
 
@@ -319,7 +319,7 @@ public class RewardEffects : MonoBehaviour
     {
         if(explodeVFX != null)
         {
-            var activeParticleSystem = Instantiate(explodeVFX, transform, false) as GameObject;
+            var activeParticleSystem = Instantiate(explodeVFX, transform, false);
 
             activeParticleSystem.transform.position = position;
             activeParticleSystem.AddComponent<AutoKillParticles>();
