@@ -13,8 +13,6 @@ namespace com.torvinex.pangolin.model
 
 		public bool HasUnseenScores { get; private set; }
 
-		public bool IsRefreshing { get; private set; }
-
 		public void RecieveNewData(LeagueRoomTO room)
 		{
 			this.Entries.Clear();
@@ -23,7 +21,6 @@ namespace com.torvinex.pangolin.model
 				this.Entries.AddRange(room.Entries);
 			}
 			this.HasUnseenScores = true;
-			this.IsRefreshing = false;
 		}
 
 		public void SetSeenLeagueScores()
@@ -33,7 +30,6 @@ namespace com.torvinex.pangolin.model
 
 		public void StartRefresh()
 		{
-			this.IsRefreshing = true;
 			var room = GameConfigHandler.Instance.GetLeagueRoom(App.Instance.Profile.LeagueTier);
 			App.Instance.Network.EnqueueRequest(new UpdateLeagueRoomRpcCommand(room));
 		}
